@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+
+namespace Chaos.GameLauncher
+{
+    public class SoundService
+    {
+        public static void playSound(string sound_name)
+        {
+            System.Media.SoundPlayer help_player = new System.Media.SoundPlayer(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Chaos.GameLauncher.resource.sounds." + sound_name + ".wav"));
+            help_player.Play();
+        }
+    }
+}
