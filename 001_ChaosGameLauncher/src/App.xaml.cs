@@ -12,7 +12,6 @@ using System.Xml.Serialization;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Management;
-using NotificationModule;
 using System.Runtime.Serialization.Json;
 
 

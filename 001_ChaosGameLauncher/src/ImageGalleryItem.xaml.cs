@@ -9,6 +9,20 @@ using System.Windows.Media.Animation;
 namespace Chaos.GameLauncher
 {
     /// <summary>
+    /// The states that ImageGalleryItem.setState takes; each begins the storyboard "animation_" + state.
+    /// </summary>
+    public class ImageState
+    {
+        public const int Hand = 0;
+        public const int Compress = 1;
+        public const int CompressHand = 2;
+        public const int BlurShow = 3;
+        public const int BlurShowHand = 4;
+        public const int Hide = 5;
+        public const int HideHand = 6;
+    }
+
+    /// <summary>
     /// ImageGalleryItem.xaml 的交互逻辑
     /// </summary>
     public partial class ImageGalleryItem : UserControl

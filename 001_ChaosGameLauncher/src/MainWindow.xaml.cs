@@ -1000,7 +1000,7 @@ namespace Chaos.GameLauncher
 				}
 			}
 
-			if (UtilityService.getVideoDriverState() != UtilityService.VideoDriverState.vdsLatest)
+			if (UtilityService.getVideoDriverState() != VideoDriverState.OK)
 			{
 				UpdateDriverWindow update_driver_window = new UpdateDriverWindow();
 				// Only an explicit false cancels the launch; true or null continue.

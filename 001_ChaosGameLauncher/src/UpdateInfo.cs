@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Management;
-using NotificationModule;
 using System.Runtime.Serialization.Json;
 
 namespace Chaos.GameLauncher
