@@ -179,8 +179,8 @@ namespace Chaos.GameLauncher
         }
 
         /// <summary>
-        /// Only 0 and 1 have storyboards (animation_0, animation_1). FindResource throws for any
-        /// other state, and by then m_state already holds it.
+        /// Each ImageState value has its storyboard (animation_0 to animation_6). FindResource
+        /// throws for any other state, and by then m_state already holds it.
         /// </summary>
         public void setState(int state)
         {

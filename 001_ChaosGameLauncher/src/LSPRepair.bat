@@ -1,0 +1,3 @@
+@echo off
+rem Repairs the Winsock LSP catalog; takes effect after a restart.
+netsh winsock reset
