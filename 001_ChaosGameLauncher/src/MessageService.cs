@@ -18,5 +18,17 @@ namespace Chaos.GameLauncher
                     Application.Current.TryFindResource(caption).ToString(), MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.None, message_box_opt);
             }));
         }
+
+        /// <summary>
+        /// Marks the taskbar button as failed. It lives here with the other WPF calls, so that
+        /// UpdateService names no WPF type and its update work also runs where WPF is not loaded.
+        /// </summary>
+        static public void showTaskbarError()
+        {
+            Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            {
+                Application.Current.MainWindow.TaskbarItemInfo.ProgressState = System.Windows.Shell.TaskbarItemProgressState.Error;
+            }));
+        }
     }
 }

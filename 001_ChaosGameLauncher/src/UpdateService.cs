@@ -1866,10 +1866,7 @@ namespace Chaos.GameLauncher
             {
                 MessageService.showErrorMessage("download_patch_list_error", "update_error");
             }
-            Application.Current.Dispatcher.BeginInvoke((Action)(() =>
-            {
-                Application.Current.MainWindow.TaskbarItemInfo.ProgressState = System.Windows.Shell.TaskbarItemProgressState.Error;
-            }));
+            MessageService.showTaskbarError();
             return false;
         }
 
@@ -3648,7 +3645,7 @@ namespace Chaos.GameLauncher
                                 temp_update_info += temp_version_str + "\r\n";
                             }
                         }
-                        if (temp_update_version.Revision != 0)
+                        if (!first_information)
                         {
                             temp_update_info_list.Add(new UpdateInfo(temp_update_version.ToString(), temp_update_info));
                         }

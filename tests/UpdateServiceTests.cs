@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace Chaos.GameLauncher.Tests
+{
+    public class UpdateServiceTests : UpdateServiceTestBase
+    {
+        [Fact]
+        public void FullUpdateIntoEmptyFolderDownloadsEveryFileAndWritesVersion()
+        {
+            publishVersion("game-1.0.0.1", gameFiles(k_data_v1));
+            m_server.AddText("/patch_list_test", "game-1.0.0.0to1.0.0.1.zip\n");
+
+            checkUpdateAndWait(false);
+
+            Assert.Equal(md5(k_data_v1), localMd5(k_data_path));
+            Assert.Equal(md5(k_exe), localMd5(k_exe_path));
+            Assert.Contains("/game-1.0.0.1/game/x64/Ship/client/game.happy", m_server.m_requested_paths);
+            Assert.Equal("1.0.0.1", m_service.m_version);
+            waitForEvents(events => events.Last() == "button:True");
+        }
+
+        [Fact]
+        public void PatchUpdateBringsChangedFileToNewVersionThroughXdelta()
+        {
+            install("1.0.0.1", gameFiles(k_data_v1));
+            publishVersion("game-1.0.0.1", gameFiles(k_data_v1));
+            publishVersion("game-1.0.0.2", gameFiles(k_data_v2), false);
+            m_server.AddText("/mini_version_list_test", "game-1.0.0.2.zip\n");
+            byte[] patch = makePatch(k_data_v1, k_data_v2);
+            string patch_path = "patches/" + md5(k_data_v1) + "to" + md5(k_data_v2) + ".patch";
+            m_server.m_files["/" + patch_path] = patch;
+            m_server.AddText("/patch_list_test", "game-1.0.0.1to1.0.0.2.zip\n" + patch_path + " " + md5(patch) + " " + patch.Length + "\n");
+
+            checkUpdateAndWait(false);
+
+            Assert.Equal(md5(k_data_v2), localMd5(k_data_path));
+            Assert.Contains("/" + patch_path, m_server.m_requested_paths);
+            Assert.Equal("1.0.0.2", m_service.m_version);
+        }
+
+        [Fact]
+        public void RepairRehashesEveryFileAndRestoresTheBrokenOne()
+        {
+            install("1.0.0.1", gameFiles(k_data_v1));
+            publishVersion("game-1.0.0.1", gameFiles(k_data_v1));
+            m_server.AddText("/patch_list_test", "game-1.0.0.0to1.0.0.1.zip\n");
+            File.WriteAllBytes(localPath(k_data_path), k_data_v2);
+            FileInfo broken = new FileInfo(localPath(k_data_path));
+            // A cache entry that still calls the broken file good: repair must not trust it.
+            m_service.m_file_md5_info_map["." + k_data_path] = new FileMD5Info { m_md5 = md5(k_data_v1), m_size = broken.Length, m_modify_time = broken.LastWriteTime };
+
+            checkUpdateAndWait(true);
+
+            Assert.Equal(md5(k_data_v1), localMd5(k_data_path));
+            Assert.Equal(md5(k_exe), localMd5(k_exe_path));
+        }
+
+        [Fact]
+        public void HotPatchSyncWritesListedFilesAndDeletesOthers()
+        {
+            install("1.0.0.1", gameFiles(k_data_v1));
+            byte[] hot_patch = k_data_v2.Take(5000).ToArray();
+            m_server.m_files["/hotfix_1.0.0.1.pak"] = hot_patch;
+            m_server.AddText("/hot_patch_list_test", "hotfix_1.0.0.1.pak " + md5(hot_patch) + " " + hot_patch.Length + "\nhotfix_0.9.pak 00 1\n");
+            Directory.CreateDirectory(localPath("\\content\\_hot_patch\\client"));
+            File.WriteAllText(localPath("\\content\\_hot_patch\\client\\stale.pak"), "old");
+
+            checkUpdateAndWait(false);
+
+            Assert.Equal(md5(hot_patch), localMd5("\\content\\_hot_patch\\client\\hotfix_1.0.0.1.pak"));
+            Assert.Equal(new[] { "hotfix_1.0.0.1.pak" }, Directory.GetFiles(localPath("\\content\\_hot_patch\\client")).Select(Path.GetFileName));
+            Assert.DoesNotContain("state:generating_mysterious_file", snapshotEvents());
+        }
+
+        [Fact]
+        public void PatchNotesKeepEverySectionIncludingOneEndingInZero()
+        {
+            install("1.0.0.1", gameFiles(k_data_v1));
+            m_server.AddText("/patch_notes_cn_test.txt", "[1.0.0.2]\n新内容\n[1.0.0.0]\n首个版本\n");
+            m_server.AddText("/patch_notes_en_test.txt", "[1.0.0.2]\nNew content\nMore\n[1.0.0.0]\nFirst version\n");
+
+            checkUpdateAndWait(false);
+            waitForEvents(events => events.Count(name => name == "notes") == 2);
+
+            lock (m_service.m_update_info_language_map)
+            {
+                Assert.Equal(new[] { "1.0.0.2|新内容\r\n", "1.0.0.0|首个版本\r\n" }, m_service.m_update_info_language_map["cn"].Select(info => info.m_version + "|" + info.m_info));
+                Assert.Equal(new[] { "1.0.0.2|New content\r\nMore\r\n", "1.0.0.0|First version\r\n" }, m_service.m_update_info_language_map["en"].Select(info => info.m_version + "|" + info.m_info));
+            }
+        }
+
+        [Fact]
+        public void UpdateWithoutPatchDownloadsFullFileAndListsManualPackages()
+        {
+            install("1.0.0.1", gameFiles(k_data_v1));
+            publishVersion("game-1.0.0.1", gameFiles(k_data_v1));
+            publishVersion("game-1.0.0.2", gameFiles(k_data_v2));
+            m_server.AddText("/mini_version_list_test", "game-1.0.0.2.zip\n");
+            m_server.AddText("/patch_list_test", "game-1.0.0.0to1.0.0.1.zip\ngame-1.0.0.1to1.0.0.2.zip\ngame-1.0.0.2to1.0.0.3.zip\n");
+
+            checkUpdateAndWait(false);
+
+            Assert.Equal(md5(k_data_v2), localMd5(k_data_path));
+            lock (m_service.m_manual_download_patch_list)
+            {
+                Assert.Equal(new[] { "game-1.0.0.1to1.0.0.2.zip" }, m_service.m_manual_download_patch_list);
+            }
+        }
+
+        [Fact]
+        public void PauseTimeIsLeftOutOnlyOfRangesThatHoldIt()
+        {
+            DateTime before = DateTime.Now;
+            Thread.Sleep(20);
+            m_service.AddPauseStartTime();
+            Thread.Sleep(300);
+            m_service.AddPauseEndTime();
+            Thread.Sleep(20);
+            DateTime after = DateTime.Now;
+            PauseTimeInfo pause = m_service.m_pause_time_list.Last();
+
+            Assert.Equal(after - before - (pause.m_pause_end_time - pause.m_pause_start_time), m_service.GetDeltaTimeWithoutPauseTime(before, after));
+            Assert.True(pause.m_pause_end_time - pause.m_pause_start_time >= TimeSpan.FromMilliseconds(300));
+            Assert.Equal(TimeSpan.FromMilliseconds(10), m_service.GetDeltaTimeWithoutPauseTime(before, before.AddMilliseconds(10)));
+        }
+
+        [Fact]
+        public void FileCacheWrittenByDumpIsReadBackByInit()
+        {
+            DateTime modify_time = new DateTime(2020, 4, 4, 12, 30, 0, DateTimeKind.Utc);
+            m_service.m_file_md5_info_map["." + k_data_path] = new FileMD5Info { m_md5 = md5(k_data_v1), m_size = 1234, m_modify_time = modify_time };
+            m_service.dumpFileCache();
+            m_service.m_file_md5_info_map = new Dictionary<string, FileMD5Info>();
+
+            m_service.init();
+
+            KeyValuePair<string, FileMD5Info> entry = Assert.Single(m_service.m_file_md5_info_map);
+            Assert.Equal("." + k_data_path, entry.Key);
+            Assert.Equal(md5(k_data_v1), entry.Value.m_md5);
+            Assert.Equal(1234, entry.Value.m_size);
+            Assert.Equal(modify_time, entry.Value.m_modify_time);
+        }
+    }
+}
