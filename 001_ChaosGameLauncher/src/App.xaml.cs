@@ -157,7 +157,8 @@ namespace Chaos.GameLauncher
 
         /// <summary>
         /// Looks for an embedded resource named "Chaos.GameLauncher.&lt;simple name&gt;.dll"; the
-        /// requested version and culture are not used.
+        /// requested version and culture are not used. Returns null when there is no such resource,
+        /// as for satellite resource assemblies, so the runtime goes on with its own lookup.
         /// </summary>
         Assembly onAssemblyResolve(object sender, ResolveEventArgs args)
         {
@@ -170,7 +171,7 @@ namespace Chaos.GameLauncher
                     myStream.Read(assemblyData, 0, assemblyData.Length);
                     myStream.Close();
                 }
-                return Assembly.Load(assemblyData);
+                return myStream == null ? null : Assembly.Load(assemblyData);
             }
         }
 

@@ -49,13 +49,14 @@ namespace Chaos.GameLauncher
         }
 
         /// <summary>
-        /// Call start only once, because each call adds another Elapsed handler and causes
-        /// duplicate switches.
+        /// May be called again on each announcement load: the Elapsed handler is removed before it
+        /// is added, so the timer never holds it twice.
         /// </summary>
         public void start(int image_count)
         {
             m_image_count = image_count;
 
+            m_change_announcement_with_image_timer.Elapsed -= onChangeAnnouncementWithImageTimerElapsed;
             m_change_announcement_with_image_timer.Elapsed += onChangeAnnouncementWithImageTimerElapsed;
             m_change_announcement_with_image_timer.Start();
 

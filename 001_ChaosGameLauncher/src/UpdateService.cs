@@ -232,7 +232,7 @@ namespace Chaos.GameLauncher
             }
 
             String temp_game_download_url = k_game_download_url;
-            int try_num = (int)(try_index % (1 + 1 + 1 + k_backup_game_download_urls.Count));
+            int try_num = (int)(try_index % (1 + 1 + 1 + 1 + k_backup_game_download_urls.Count));
             if (try_num == 2)
             {
                 temp_game_download_url = k_backup_game_download_urls[0];

@@ -242,11 +242,12 @@ namespace Chaos.GameLauncher
                     string os_ver = getOSInfo();
                     string plat_form = System.Environment.Is64BitOperatingSystem ? "x64" : "x86";
 
-                    // OpenOrCreate does not truncate, so a shorter new dump can leave trailing
-                    // bytes from the old file.
+                    // OpenOrCreate followed by SetLength(0) empties the file, so a shorter new dump
+                    // leaves no bytes of the old one.
                     using (FileStream fs = new FileStream(k_hardware_info_file_path, FileMode.OpenOrCreate, FileAccess.Write))
                     {
                         StreamWriter writer = new StreamWriter(fs);
+                        fs.SetLength(0);
                         writer.WriteLine("MAC:{0}", getMac());
                         writer.WriteLine("CPU:{0}", cpu);
                         writer.WriteLine("Memory:{0}", memory);
