@@ -1729,8 +1729,30 @@ namespace Chaos.GameLauncher
 
 		}
 		
+		/// <summary>
+		/// Shows the patch notes of the current language ("cn", else "en", the two that are
+		/// fetched), each version followed by its text, in the order served. Raised from a worker
+		/// thread, so the text is set on the UI thread.
+		/// </summary>
 		private void refreshUpdateInfo()
 		{
+			this.Dispatcher.BeginInvoke(new Action(() =>
+			{
+				String language = getCurrentLanguage() == "cn" ? "cn" : "en";
+				StringBuilder update_info_text = new StringBuilder();
+				lock (UpdateService.getSingleton().m_update_info_language_map)
+				{
+					List<UpdateInfo> update_info_list;
+					if (UpdateService.getSingleton().m_update_info_language_map.TryGetValue(language, out update_info_list))
+					{
+						foreach (UpdateInfo update_info in update_info_list)
+						{
+							update_info_text.Append(update_info.m_version + "\r\n" + update_info.m_info + "\r\n");
+						}
+					}
+				}
+				m_update_info_text.Text = update_info_text.ToString();
+			}), null);
 		}
 
 		/// <summary>
