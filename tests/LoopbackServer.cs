@@ -26,6 +26,7 @@ namespace Chaos.GameLauncher.Tests
 
         public readonly ConcurrentDictionary<string, byte[]> m_files = new ConcurrentDictionary<string, byte[]>();
         public readonly ConcurrentQueue<string> m_requested_paths = new ConcurrentQueue<string>();
+        public readonly ConcurrentDictionary<string, bool> m_down_hosts = new ConcurrentDictionary<string, bool>();
         public readonly int m_port;
         readonly HttpListener m_listener = new HttpListener();
 
@@ -47,12 +48,15 @@ namespace Chaos.GameLauncher.Tests
 
         public WebRequest Create(Uri uri)
         {
-            return WebRequest.CreateDefault(new Uri("http://127.0.0.1:" + m_port + uri.PathAndQuery));
+            WebRequest request = WebRequest.CreateDefault(new Uri("http://127.0.0.1:" + m_port + uri.PathAndQuery));
+            request.Headers["X-Code-Host"] = uri.Host;
+            return request;
         }
 
         public void Clear()
         {
             m_files.Clear();
+            m_down_hosts.Clear();
             string ignored;
             while (m_requested_paths.TryDequeue(out ignored))
             {
@@ -78,8 +82,14 @@ namespace Chaos.GameLauncher.Tests
             try
             {
                 string path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath);
-                m_requested_paths.Enqueue(path);
                 HttpListenerResponse response = context.Response;
+                if (m_down_hosts.ContainsKey(context.Request.Headers["X-Code-Host"] ?? ""))
+                {
+                    response.StatusCode = 503;
+                    response.Close();
+                    return;
+                }
+                m_requested_paths.Enqueue(path);
                 byte[] data;
                 if (context.Request.HttpMethod == "POST")
                 {

@@ -14,32 +14,63 @@ namespace Chaos.GameLauncher.Tests
         {
             publishVersion("game-1.0.0.1", gameFiles(k_data_v1));
             m_server.AddText("/patch_list_test", "game-1.0.0.0to1.0.0.1.zip\n");
+            Directory.CreateDirectory(localPath("\\content\\_package\\client"));
+            File.WriteAllText(localPath("\\content\\_package\\client\\retired.pak"), "not in deploy info");
 
             checkUpdateAndWait(false);
 
             Assert.Equal(md5(k_data_v1), localMd5(k_data_path));
             Assert.Equal(md5(k_exe), localMd5(k_exe_path));
+            Assert.False(File.Exists(localPath("\\content\\_package\\client\\retired.pak")));
             Assert.Contains("/game-1.0.0.1/game/x64/Ship/client/game.happy", m_server.m_requested_paths);
             Assert.Equal("1.0.0.1", m_service.m_version);
             waitForEvents(events => events.Last() == "button:True");
+
+            // The figures of the 5 s tick: every downloaded byte is counted once.
+            long download_speed = 0, check_speed = 0, theoretical_size = 0, current_size = 0;
+            m_service.advance(ref download_speed, ref check_speed, 1);
+            m_service.getUpdateTheoreticalFileSize(ref theoretical_size, ref current_size);
+            Assert.Equal((k_data_v1.Length + k_exe.Length) / 1024, download_speed);
+            Assert.Equal(k_data_v1.Length + k_exe.Length, theoretical_size);
+            Assert.Equal(theoretical_size, current_size);
         }
 
         [Fact]
-        public void PatchUpdateBringsChangedFileToNewVersionThroughXdelta()
+        public void DeployInfoIsFetchedFromTheThirdBackupHostWhenTheOthersAreDown()
+        {
+            publishVersion("game-1.0.0.1", gameFiles(k_data_v1));
+            m_server.AddText("/patch_list_test", "game-1.0.0.0to1.0.0.1.zip\n");
+            m_server.m_down_hosts["gamedl.example"] = true;
+            m_server.m_down_hosts["gamedl02.example"] = true;
+
+            checkUpdateAndWait(false);
+
+            Assert.Equal(md5(k_data_v1), localMd5(k_data_path));
+        }
+
+        [Fact]
+        public void PatchUpdateBringsChangedFileToNewVersionThroughXdeltaPatchChain()
         {
             install("1.0.0.1", gameFiles(k_data_v1));
             publishVersion("game-1.0.0.1", gameFiles(k_data_v1));
             publishVersion("game-1.0.0.2", gameFiles(k_data_v2), false);
             m_server.AddText("/mini_version_list_test", "game-1.0.0.2.zip\n");
-            byte[] patch = makePatch(k_data_v1, k_data_v2);
-            string patch_path = "patches/" + md5(k_data_v1) + "to" + md5(k_data_v2) + ".patch";
-            m_server.m_files["/" + patch_path] = patch;
-            m_server.AddText("/patch_list_test", "game-1.0.0.1to1.0.0.2.zip\n" + patch_path + " " + md5(patch) + " " + patch.Length + "\n");
+            // No direct patch: the chain goes through a middle state, its second step for xdelta3.0.11.exe.
+            byte[] middle = k_data_v1.Concat(k_exe).ToArray();
+            byte[] first_patch = makePatch(k_data_v1, middle);
+            byte[] second_patch = makePatch(middle, k_data_v2);
+            string first_path = "patches/" + md5(k_data_v1) + "to" + md5(middle) + ".patch";
+            string second_path = "patches/" + md5(middle) + "to" + md5(k_data_v2) + ".patch11";
+            m_server.m_files["/" + first_path] = first_patch;
+            m_server.m_files["/" + second_path] = second_patch;
+            m_server.AddText("/patch_list_test", "game-1.0.0.1to1.0.0.2.zip\n" + first_path + " " + md5(first_patch) + " " + first_patch.Length + "\n"
+                + second_path + " " + md5(second_patch) + " " + second_patch.Length + "\n");
 
             checkUpdateAndWait(false);
 
             Assert.Equal(md5(k_data_v2), localMd5(k_data_path));
-            Assert.Contains("/" + patch_path, m_server.m_requested_paths);
+            Assert.Contains("/" + first_path, m_server.m_requested_paths);
+            Assert.Contains("/" + second_path, m_server.m_requested_paths);
             Assert.Equal("1.0.0.2", m_service.m_version);
         }
 
