@@ -90,11 +90,11 @@ namespace Chaos.GameLauncher.Tests
         }
 
         /// <summary>
-        /// Waits until the condition holds over the events seen so far; fails after two minutes.
+        /// Waits until the condition holds over the events seen so far; fails after the timeout.
         /// </summary>
-        protected void waitForEvents(Func<List<string>, bool> condition)
+        protected void waitForEvents(Func<List<string>, bool> condition, int timeout_seconds = 120)
         {
-            DateTime deadline = DateTime.Now.AddMinutes(2);
+            DateTime deadline = DateTime.Now.AddSeconds(timeout_seconds);
             lock (m_events)
             {
                 while (!condition(m_events))
@@ -109,14 +109,14 @@ namespace Chaos.GameLauncher.Tests
         /// Runs a check as the check and repair buttons do and waits for its end: every check ends in
         /// the hot-patch sync, which enables the buttons again.
         /// </summary>
-        protected void checkUpdateAndWait(bool force)
+        protected void checkUpdateAndWait(bool force, int timeout_seconds = 120)
         {
             m_service.checkUpdate(force);
             waitForEvents(events =>
             {
                 int sync = events.IndexOf("state:sync_hot_patch");
                 return sync >= 0 && events.Skip(sync).Contains("button:True");
-            });
+            }, timeout_seconds);
         }
 
         /// <summary>

@@ -109,6 +109,36 @@ namespace Chaos.GameLauncher.Tests
         }
 
         [Fact]
+        public void HotPatchSyncUnderSpeedLimitGoesOnAtEachTick()
+        {
+            install("1.0.0.1", gameFiles(k_data_v1));
+            byte[] hot_patch = k_data_v1.Take(240 * 1024).ToArray();
+            m_server.m_files["/hotfix_1.0.0.1.pak"] = hot_patch;
+            m_server.AddText("/hot_patch_list_test", "hotfix_1.0.0.1.pak " + md5(hot_patch) + " " + hot_patch.Length + "\n");
+            // MainWindow's 5 s tick, started and stopped by the event; only this test joins it.
+            System.Timers.Timer tick = new System.Timers.Timer(5000);
+            tick.Elapsed += (sender, e) =>
+            {
+                long download_speed = 0, check_speed = 0;
+                m_service.advance(ref download_speed, ref check_speed, 5);
+            };
+            m_service.m_download_tick_enabled_event = enabled => tick.Enabled = enabled;
+            m_service.m_download_speed_limited = 16 * 1024;
+            try
+            {
+                // The limit lets about 100 KB through per tick, so the file needs two ticks.
+                checkUpdateAndWait(false, 40);
+            }
+            finally
+            {
+                m_service.m_download_speed_limited = 1024 * 1024 * 1024;
+                tick.Dispose();
+            }
+
+            Assert.Equal(md5(hot_patch), localMd5("\\content\\_hot_patch\\client\\hotfix_1.0.0.1.pak"));
+        }
+
+        [Fact]
         public void PatchNotesKeepEverySectionIncludingOneEndingInZero()
         {
             install("1.0.0.1", gameFiles(k_data_v1));

@@ -782,6 +782,7 @@ namespace Chaos.GameLauncher
                     }
                 }
                 //下载更新hotpatch
+                m_download_tick_enabled_event?.Invoke(true);//开启计时器
                 m_download_precentage_event?.Invoke(true, "");
                 int temp_total_patch_list_size = temp_hot_patch_list.Count;
                 int temp_current_patch_list_size = 0;
@@ -835,6 +836,10 @@ namespace Chaos.GameLauncher
             {
                 LogService.dumpError(e);
                 goto sync_hot_patch_error;
+            }
+            finally
+            {
+                m_download_tick_enabled_event?.Invoke(false);//停止计时器
             }
             m_download_precentage_event?.Invoke(false, "");
             m_update_state_event?.Invoke(false, "");
