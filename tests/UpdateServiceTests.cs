@@ -123,6 +123,7 @@ namespace Chaos.GameLauncher.Tests
                 m_service.advance(ref download_speed, ref check_speed, 5);
             };
             m_service.m_download_tick_enabled_event = enabled => tick.Enabled = enabled;
+            long speed_limit = m_service.m_download_speed_limited;
             m_service.m_download_speed_limited = 16 * 1024;
             try
             {
@@ -131,7 +132,7 @@ namespace Chaos.GameLauncher.Tests
             }
             finally
             {
-                m_service.m_download_speed_limited = 1024 * 1024 * 1024;
+                m_service.m_download_speed_limited = speed_limit;
                 tick.Dispose();
             }
 
