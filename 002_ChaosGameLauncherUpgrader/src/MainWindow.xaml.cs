@@ -198,6 +198,7 @@ namespace Chaos.GameLauncherUpgrader
                     GC.Collect();
                     HttpWebRequest httpWebRequestGameLauncher = null;
                     HttpWebResponse httpWebResponseGameLauncher = null;
+                    FileStream fs = null;
                     try
                     {
                         if(latestStarterVersion != null)
@@ -224,7 +225,7 @@ namespace Chaos.GameLauncherUpgrader
                                 httpWebRequestGameLauncher.ReadWriteTimeout = 5000;
                                 httpWebResponseGameLauncher = (HttpWebResponse)httpWebRequestGameLauncher.GetResponse();
                                 Stream stream = httpWebResponseGameLauncher.GetResponseStream();
-                                FileStream fs = new FileStream(".\\Starter.exe.temp", FileMode.OpenOrCreate);
+                                fs = new FileStream(".\\Starter.exe.temp", FileMode.OpenOrCreate);
                                 byte[] buffer = new byte[1024];
                                 long downloaded_bytes = 0;
                                 int nowReadCount = 0;
@@ -277,6 +278,11 @@ namespace Chaos.GameLauncherUpgrader
                             {
                                 httpWebRequestGameLauncher.Abort();
                                 httpWebRequestGameLauncher = null;
+                            }
+                            if (fs != null)
+                            {
+                                fs.Close();
+                                fs = null;
                             }
                         }
                         catch
@@ -377,6 +383,7 @@ namespace Chaos.GameLauncherUpgrader
                     GC.Collect();
                     HttpWebRequest httpWebRequestGameLauncher = null;
                     HttpWebResponse httpWebResponseGameLauncher = null;
+                    FileStream fs = null;
                     try
                     {
                         if(latestGameLauncherVersion != null)
@@ -403,7 +410,7 @@ namespace Chaos.GameLauncherUpgrader
                                 httpWebRequestGameLauncher.ReadWriteTimeout = 5000;
                                 httpWebResponseGameLauncher = (HttpWebResponse)httpWebRequestGameLauncher.GetResponse();
                                 Stream stream = httpWebResponseGameLauncher.GetResponseStream();
-                                FileStream fs = new FileStream(".\\GameLauncher.exe.temp", FileMode.OpenOrCreate);
+                                fs = new FileStream(".\\GameLauncher.exe.temp", FileMode.OpenOrCreate);
                                 byte[] buffer = new byte[1024];
                                 long downloaded_bytes = 0;
                                 int nowReadCount = 0;
@@ -456,6 +463,11 @@ namespace Chaos.GameLauncherUpgrader
                             {
                                 httpWebRequestGameLauncher.Abort();
                                 httpWebRequestGameLauncher = null;
+                            }
+                            if (fs != null)
+                            {
+                                fs.Close();
+                                fs = null;
                             }
                         }
                         catch
@@ -620,7 +632,13 @@ namespace Chaos.GameLauncherUpgrader
             }
             catch (Exception e)
             {
-                Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\\CurrentControlSet\\Control\\Lsa\\FipsAlgorithmPolicy", true).SetValue("Enabled", "0", Microsoft.Win32.RegistryValueKind.DWord);
+                try
+                {
+                    Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\\CurrentControlSet\\Control\\Lsa\\FipsAlgorithmPolicy", true).SetValue("Enabled", "0", Microsoft.Win32.RegistryValueKind.DWord);
+                }
+                catch
+                {
+                }
             }
             try
             {
@@ -638,10 +656,13 @@ namespace Chaos.GameLauncherUpgrader
         {
             try
             {
-                FileStream file = new FileStream(file_path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-                System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
-                byte[] retVal = md5.ComputeHash(file);
-                file.Close();
+                byte[] retVal;
+                using (FileStream file = new FileStream(file_path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                {
+                    System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
+                    retVal = md5.ComputeHash(file);
+                    file.Close();
+                }
 
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
                 for (int i = 0; i < retVal.Length; i++)
