@@ -25,6 +25,8 @@ namespace Chaos.GameLauncher.Tests
         public static LoopbackServer Instance { get { return s_instance.Value; } }
 
         public readonly ConcurrentDictionary<string, byte[]> m_files = new ConcurrentDictionary<string, byte[]>();
+        /// <summary>Answered once, in place of m_files, on the first request for the path.</summary>
+        public readonly ConcurrentDictionary<string, byte[]> m_first_answers = new ConcurrentDictionary<string, byte[]>();
         public readonly ConcurrentQueue<string> m_requested_paths = new ConcurrentQueue<string>();
         public readonly ConcurrentDictionary<string, bool> m_down_hosts = new ConcurrentDictionary<string, bool>();
         public readonly int m_port;
@@ -56,6 +58,7 @@ namespace Chaos.GameLauncher.Tests
         public void Clear()
         {
             m_files.Clear();
+            m_first_answers.Clear();
             m_down_hosts.Clear();
             string ignored;
             while (m_requested_paths.TryDequeue(out ignored))
@@ -95,7 +98,7 @@ namespace Chaos.GameLauncher.Tests
                 {
                     data = new byte[0];
                 }
-                else if (!m_files.TryGetValue(path, out data))
+                else if (!m_first_answers.TryRemove(path, out data) && !m_files.TryGetValue(path, out data))
                 {
                     response.StatusCode = 404;
                     response.Close();

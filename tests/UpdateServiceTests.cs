@@ -51,9 +51,14 @@ namespace Chaos.GameLauncher.Tests
         [Fact]
         public void PatchUpdateBringsChangedFileToNewVersionThroughXdeltaPatchChain()
         {
-            install("1.0.0.1", gameFiles(k_data_v1));
-            publishVersion("game-1.0.0.1", gameFiles(k_data_v1));
-            publishVersion("game-1.0.0.2", gameFiles(k_data_v2), false);
+            // A second file with the same content needs the same patches.
+            string copy_path = "\\content\\_package\\client\\copy.pak";
+            Dictionary<string, byte[]> old_files = gameFiles(k_data_v1), new_files = gameFiles(k_data_v2);
+            old_files[copy_path] = k_data_v1;
+            new_files[copy_path] = k_data_v2;
+            install("1.0.0.1", old_files);
+            publishVersion("game-1.0.0.1", old_files);
+            publishVersion("game-1.0.0.2", new_files, false);
             m_server.AddText("/mini_version_list_test", "game-1.0.0.2.zip\n");
             // No direct patch: the chain goes through a middle state, its second step for xdelta3.0.11.exe.
             byte[] middle = k_data_v1.Concat(k_exe).ToArray();
@@ -69,6 +74,7 @@ namespace Chaos.GameLauncher.Tests
             checkUpdateAndWait(false);
 
             Assert.Equal(md5(k_data_v2), localMd5(k_data_path));
+            Assert.Equal(md5(k_data_v2), localMd5(copy_path));
             Assert.Contains("/" + first_path, m_server.m_requested_paths);
             Assert.Contains("/" + second_path, m_server.m_requested_paths);
             Assert.Equal("1.0.0.2", m_service.m_version);
@@ -98,12 +104,15 @@ namespace Chaos.GameLauncher.Tests
             byte[] hot_patch = k_data_v2.Take(5000).ToArray();
             m_server.m_files["/hotfix_1.0.0.1.pak"] = hot_patch;
             m_server.AddText("/hot_patch_list_test", "hotfix_1.0.0.1.pak " + md5(hot_patch) + " " + hot_patch.Length + "\nhotfix_0.9.pak 00 1\n");
+            // The first download comes in corrupted: its checksum sends it round again.
+            m_server.m_first_answers["/hotfix_1.0.0.1.pak"] = k_data_v1.Take(5000).ToArray();
             Directory.CreateDirectory(localPath("\\content\\_hot_patch\\client"));
             File.WriteAllText(localPath("\\content\\_hot_patch\\client\\stale.pak"), "old");
 
             checkUpdateAndWait(false);
 
             Assert.Equal(md5(hot_patch), localMd5("\\content\\_hot_patch\\client\\hotfix_1.0.0.1.pak"));
+            Assert.Equal(2, m_server.m_requested_paths.Count(path => path == "/hotfix_1.0.0.1.pak"));
             Assert.Equal(new[] { "hotfix_1.0.0.1.pak" }, Directory.GetFiles(localPath("\\content\\_hot_patch\\client")).Select(Path.GetFileName));
             Assert.DoesNotContain("state:generating_mysterious_file", snapshotEvents());
         }

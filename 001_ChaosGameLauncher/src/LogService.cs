@@ -59,6 +59,7 @@ namespace Chaos.GameLauncher
             {
                 StreamReader read_config = new StreamReader(".\\config.dat");
                 string config_dat_secure_content = read_config.ReadLine();
+                read_config.Close();
                 if (String.IsNullOrEmpty(config_dat_secure_content) == false)
                 {
                     string decode_pattern = @"_[A-Za-z0-9+/=]*?[\.\s]";
@@ -116,7 +117,10 @@ namespace Chaos.GameLauncher
                     try
                     {
                         if (File.Exists("game_launcher_log.other") == true && new FileInfo("game_launcher_log.other").Length > 1024 * 1024 * 30)
+                        {
+                            m_logs.Clear();
                             return;
+                        }
 
                         using (FileStream wfs = new FileStream("game_launcher_log.other", FileMode.Append, FileAccess.Write))
                         {
@@ -349,7 +353,10 @@ namespace Chaos.GameLauncher
                 string package_name = "";
                 if (File.Exists(".\\config.dat"))
                 {
-                    package_name = new StreamReader(".\\config.dat").ReadLine();
+                    using (StreamReader read_config = new StreamReader(".\\config.dat"))
+                    {
+                        package_name = read_config.ReadLine();
+                    }
                 }
 
                 StringBuilder http_json_info = new StringBuilder();

@@ -817,6 +817,10 @@ namespace Chaos.GameLauncher
                                 {
                                     goto sync_hot_patch_error;
                                 }
+                                if (temp_server_md5 != temp_patch_info.m_md5)
+                                {
+                                    throw new Exception(temp_local_file_path + " is not correct!");
+                                }
                                 break;
                             }
                             catch
@@ -1250,7 +1254,7 @@ namespace Chaos.GameLauncher
                                 {
                                     DownloadFileInfo temp_file_info = new DownloadFileInfo();
                                     temp_file_info.m_size = temp_patch_info.m_size;
-                                    m_downloading_file_info_map.Add(temp_patch_info.m_path, temp_file_info);
+                                    m_downloading_file_info_map[temp_patch_info.m_path] = temp_file_info;
                                 }
                             }
                             patch_all = false;
@@ -1294,7 +1298,7 @@ namespace Chaos.GameLauncher
                                                 {
                                                     DownloadFileInfo temp_file_info_1 = new DownloadFileInfo();
                                                     temp_file_info_1.m_size = temp_patch_info.m_size;
-                                                    m_downloading_file_info_map.Add(temp_patch_info.m_path, temp_file_info_1);
+                                                    m_downloading_file_info_map[temp_patch_info.m_path] = temp_file_info_1;
                                                 }
                                                 temp_file_info.m_patch_paths.Add(update_patch_path);
                                             }
@@ -3001,6 +3005,10 @@ namespace Chaos.GameLauncher
                     {
                         LogService.getSingleton().outputLog(temp_last_exception.Message);
                     }
+                    if (try_patch_times > 5)
+                    {
+                        return 1;
+                    }
                     continue;
                 }
                 break;
@@ -3133,6 +3141,10 @@ namespace Chaos.GameLauncher
                         {
                             temp_downloading_file_info.m_downloaded_size -= temp_file_part_downloaded_size;
                         }
+                    }
+                    if (try_index > 30)
+                    {
+                        return 1;
                     }
                     continue;
                 }
@@ -3578,6 +3590,10 @@ namespace Chaos.GameLauncher
                     if (temp_last_exception != null && temp_last_exception.Message != null)
                     {
                         LogService.getSingleton().outputLog(patch_name + " patch_error:" + temp_last_exception.Message);
+                    }
+                    if (try_patch_times > 5)
+                    {
+                        return 1;
                     }
                     continue;
                 }

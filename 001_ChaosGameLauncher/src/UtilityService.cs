@@ -705,10 +705,13 @@ namespace Chaos.GameLauncher
         {
             try
             {
-                FileStream file = new FileStream(file_path, FileMode.Open, FileAccess.Read);
-                MD5CryptoServiceProvider md5Provider = new MD5CryptoServiceProvider();
-                byte[] achash = md5Provider.ComputeHash(file);
-                file.Close();
+                byte[] achash;
+                using (FileStream file = new FileStream(file_path, FileMode.Open, FileAccess.Read))
+                {
+                    MD5CryptoServiceProvider md5Provider = new MD5CryptoServiceProvider();
+                    achash = md5Provider.ComputeHash(file);
+                    file.Close();
+                }
                 System.Text.StringBuilder hashstr = new System.Text.StringBuilder();
                 for (int i = 0; i < achash.Length; ++i)
                 {
