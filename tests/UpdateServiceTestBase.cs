@@ -53,7 +53,7 @@ namespace Chaos.GameLauncher.Tests
             m_service.m_button_enabled_changed_event = enabled => record("button:" + enabled);
             m_service.m_pause_button_visible_changed_event = visible => { };
             m_service.m_update_state_event = (visible, key) => record("state:" + key);
-            m_service.m_download_precentage_event = (visible, text) => { };
+            m_service.m_download_percentage_event = (visible, text) => { };
             m_service.m_download_speed_changed_event = (visible, text) => { };
             m_service.m_update_progress_changed_event = (visible, progress) => { };
             m_service.m_start_game_button_and_check_for_update_button_state_event = (start_visible, check_visible) => { };

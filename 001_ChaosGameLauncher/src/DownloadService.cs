@@ -22,8 +22,8 @@ namespace Chaos.GameLauncher
         private DownloadService()
         {
 
-           UtilityService.generateEmbebbedResource("dllXYVodSDK.dll", "29CE882202DA90E6F136562D80926573");
-           UtilityService.generateEmbebbedResource("XLSDKAgent.dll" , "4FFEC0E939A1F15BFA4E76C8FE060187");
+           UtilityService.generateEmbeddedResource("dllXYVodSDK.dll", "29CE882202DA90E6F136562D80926573");
+           UtilityService.generateEmbeddedResource("XLSDKAgent.dll" , "4FFEC0E939A1F15BFA4E76C8FE060187");
            // Any failure, including a Config.xml without a root element, leaves the accelerator
            // off without stopping startup.
            try

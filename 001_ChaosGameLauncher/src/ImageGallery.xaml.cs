@@ -24,7 +24,7 @@ namespace Chaos.GameLauncher
             DependencyProperty.Register("m_announcement_with_image_list",
             typeof(ObservableCollection<AnnouncementInfo>), typeof(ImageGallery), null);
 
-        List<ImageGalleryItem> m_image_item_lsit = new List<ImageGalleryItem>();
+        List<ImageGalleryItem> m_image_item_list = new List<ImageGalleryItem>();
         private ImageGalleryItem m_current_image_item;
         /// <summary>
         /// The first switch comes 1 s after start; after that the interval grows to 5 s.
@@ -37,10 +37,10 @@ namespace Chaos.GameLauncher
         {
             this.InitializeComponent();
 
-            m_image_item_lsit.Add(m_image_item_1);
-            m_image_item_lsit.Add(m_image_item_2);
-            m_image_item_lsit.Add(m_image_item_3);
-            m_image_item_lsit.Add(m_image_item_4);
+            m_image_item_list.Add(m_image_item_1);
+            m_image_item_list.Add(m_image_item_2);
+            m_image_item_list.Add(m_image_item_3);
+            m_image_item_list.Add(m_image_item_4);
 
             m_image_item_1.m_mouse_down_event += onImageItemClick;
             m_image_item_2.m_mouse_down_event += onImageItemClick;
@@ -147,27 +147,27 @@ namespace Chaos.GameLauncher
         /// </summary>
         private void nextAnnouncementImage()
         {
-            int idx = m_image_item_lsit.IndexOf(m_current_image_item) + 1;
-            while (idx < m_image_item_lsit.Count)
+            int idx = m_image_item_list.IndexOf(m_current_image_item) + 1;
+            while (idx < m_image_item_list.Count)
             {
-                if (m_image_item_lsit[idx].Visibility == System.Windows.Visibility.Visible)
+                if (m_image_item_list[idx].Visibility == System.Windows.Visibility.Visible)
                 {
                     // Reaching the last image slows the rotation to 5 s.
                     if (idx == this.m_image_count - 1)
                     {
                         m_change_announcement_with_image_timer.Interval = 5000;
                     }
-                    onImageItemClick(m_image_item_lsit[idx].Name);
+                    onImageItemClick(m_image_item_list[idx].Name);
                     break;
                 }
 
                 ++idx;
             }
-            if (idx == m_image_item_lsit.Count)
+            if (idx == m_image_item_list.Count)
             {
                 m_change_announcement_with_image_timer.Interval = 5000;
                 idx = 0;
-                onImageItemClick(m_image_item_lsit[idx].Name);
+                onImageItemClick(m_image_item_list[idx].Name);
             }
         }
     }

@@ -216,12 +216,12 @@ namespace Chaos.GameLauncher
 			DownloadService.getSingleton();
 			UpdateService.getSingleton().init();
 			UpdateService.getSingleton().m_display_update_info_event += refreshUpdateInfo;
-			UpdateService.getSingleton().m_button_enabled_changed_event += onButtonEnabledChangedChanged;
+			UpdateService.getSingleton().m_button_enabled_changed_event += onButtonEnabledChangedEvent;
 			UpdateService.getSingleton().m_update_state_event += onUpdateStateChangedEvent;
 		
 			UpdateService.getSingleton().m_update_progress_changed_event += onUpdateProgressChangedEvent;
 			UpdateService.getSingleton().m_download_speed_changed_event += onDownloadSpeedChangedEvent;
-			UpdateService.getSingleton().m_download_precentage_event += onDownloadPrecentageCangedEvent;
+			UpdateService.getSingleton().m_download_percentage_event += onDownloadPercentageChangedEvent;
 			UpdateService.getSingleton().m_start_game_button_and_check_for_update_button_state_event += onStartGameButtonAndCheckForUpdateButtonStateEvent;
 			UpdateService.getSingleton().m_pause_button_visible_changed_event += onPauseButtonVisibleChangedEvent;
 
@@ -1291,7 +1291,7 @@ namespace Chaos.GameLauncher
 		/// field part starts with its own boundary, and each existing file is followed by one.
 		/// Paths that do not exist are skipped, and the full path is sent as the filename.
 		/// </summary>
-		string uploadCrashDump(NameValueCollection name_value_collection, NameValueCollection file_vlaue_collection)
+		string uploadCrashDump(NameValueCollection name_value_collection, NameValueCollection file_value_collection)
 		{
 			var memStream = new MemoryStream();
 			// The boundary comes from the current tick count in hex, so it differs per call.
@@ -1308,9 +1308,9 @@ namespace Chaos.GameLauncher
 			}
 
 			memStream.Write(beginBoundary, 0, beginBoundary.Length);
-			foreach (string key in file_vlaue_collection)
+			foreach (string key in file_value_collection)
 			{
-				string value = file_vlaue_collection[key];
+				string value = file_value_collection[key];
 
 				if (File.Exists(value) == true)
 				{
@@ -1759,7 +1759,7 @@ namespace Chaos.GameLauncher
 		/// UpdateService raises these events from its own threads, so each handler marshals to the
 		/// UI thread.
 		/// </summary>
-		private void onButtonEnabledChangedChanged(bool enabled)
+		private void onButtonEnabledChangedEvent(bool enabled)
 		{
 			this.Dispatcher.BeginInvoke(new Action(() =>
 			{
@@ -1839,14 +1839,14 @@ namespace Chaos.GameLauncher
 			}), null);
 		}
 
-		private void onDownloadPrecentageCangedEvent(bool visible, string update_precentage_text)
+		private void onDownloadPercentageChangedEvent(bool visible, string update_percentage_text)
 		{
 			this.Dispatcher.BeginInvoke(new Action(() =>
 			{
 				if (visible)
 				{
 					m_percentage_text.Visibility = Visibility.Visible;
-					m_percentage_text.Text = update_precentage_text;
+					m_percentage_text.Text = update_percentage_text;
 				}
 				else
 				{
@@ -1919,7 +1919,7 @@ namespace Chaos.GameLauncher
 				m_manual_download_window = new ManualDownloadWindow();
 			}
 			// The window is created once and refilled with the current patch list on each click.
-			m_manual_download_window.refersh(manual_download_patch_list);
+			m_manual_download_window.refresh(manual_download_patch_list);
 			m_manual_download_window.Show();
 		}
 

@@ -49,7 +49,7 @@ namespace Chaos.GameLauncher
         /// <summary>
         /// List&lt;string&gt; raises no change events, so later edits to the list are not shown.
         /// </summary>
-        public void refersh(List<string> manual_download_patch_list)
+        public void refresh(List<string> manual_download_patch_list)
         {
             m_list_view.ItemsSource = manual_download_patch_list;
         }

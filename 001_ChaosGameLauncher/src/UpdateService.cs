@@ -112,7 +112,7 @@ namespace Chaos.GameLauncher
         public Action<bool> m_button_enabled_changed_event = null;
         public Action<bool> m_pause_button_visible_changed_event = null;
         public Action<bool, string> m_update_state_event = null;
-        public Action<bool, string> m_download_precentage_event = null;
+        public Action<bool, string> m_download_percentage_event = null;
         public Action<bool, string> m_download_speed_changed_event = null;
         public Action<bool, double> m_update_progress_changed_event = null;
         public Action<bool, bool> m_start_game_button_and_check_for_update_button_state_event = null;
@@ -783,12 +783,12 @@ namespace Chaos.GameLauncher
                 }
                 //下载更新hotpatch
                 m_download_tick_enabled_event?.Invoke(true);//开启计时器
-                m_download_precentage_event?.Invoke(true, "");
+                m_download_percentage_event?.Invoke(true, "");
                 int temp_total_patch_list_size = temp_hot_patch_list.Count;
                 int temp_current_patch_list_size = 0;
                 foreach (PatchInfo temp_patch_info in temp_hot_patch_list)
                 {
-                    m_download_precentage_event?.Invoke(true, (temp_current_patch_list_size).ToString() + "/" + temp_total_patch_list_size.ToString());
+                    m_download_percentage_event?.Invoke(true, (temp_current_patch_list_size).ToString() + "/" + temp_total_patch_list_size.ToString());
                     string temp_local_file_path = hotpatch_folder_path + temp_patch_info.m_path;
                     if (!isPathInsideFolder(temp_local_file_path, hotpatch_folder_path))
                     {
@@ -845,7 +845,7 @@ namespace Chaos.GameLauncher
             {
                 m_download_tick_enabled_event?.Invoke(false);//停止计时器
             }
-            m_download_precentage_event?.Invoke(false, "");
+            m_download_percentage_event?.Invoke(false, "");
             m_update_state_event?.Invoke(false, "");
             m_button_enabled_changed_event?.Invoke(true);
             if (LogService.getSingleton().m_download_size > 0 && LogService.getSingleton().m_download_time > 0)
@@ -861,7 +861,7 @@ namespace Chaos.GameLauncher
             return true;
         sync_hot_patch_error:
             MessageService.showErrorMessage("sync_hot_patch_error", "update_error");
-            m_download_precentage_event?.Invoke(false, "");
+            m_download_percentage_event?.Invoke(false, "");
             m_update_state_event?.Invoke(false, "");
             m_start_game_button_and_check_for_update_button_state_event?.Invoke(false, true);
             m_button_enabled_changed_event?.Invoke(true);
@@ -1026,8 +1026,8 @@ namespace Chaos.GameLauncher
                         HttpWebResponse response = null;
                         try
                         {
-                            string temp_game_downlod_url = getGameDownloadUrl(temp_index);
-                            request = (HttpWebRequest)HttpWebRequest.Create("https://" + temp_game_downlod_url + "/" + current_version_name + "/deploy_info.xml");
+                            string temp_game_download_url = getGameDownloadUrl(temp_index);
+                            request = (HttpWebRequest)HttpWebRequest.Create("https://" + temp_game_download_url + "/" + current_version_name + "/deploy_info.xml");
                             if (!string.IsNullOrWhiteSpace(DownloadService.getSingleton().k_proxy_address))
                             {
                                 request.Proxy = new WebProxy(DownloadService.getSingleton().k_proxy_address);
@@ -1081,13 +1081,13 @@ namespace Chaos.GameLauncher
                 }
 
                 m_update_state_event?.Invoke(true, "getting_version_info");
-                m_download_precentage_event?.Invoke(true, "");
+                m_download_percentage_event?.Invoke(true, "");
                 int temp_index_1 = 0;
                 int temp_version_num = update_version_names.Count;
                 m_update_deploy_info_file_map.Clear();
                 foreach (string temp_update_version_name in update_version_names)
                 {
-                    m_download_precentage_event?.Invoke(true, (temp_index_1).ToString() + "/" + temp_version_num.ToString());
+                    m_download_percentage_event?.Invoke(true, (temp_index_1).ToString() + "/" + temp_version_num.ToString());
                     XmlDocument temp_update_version_deploy_info = null;
                     Exception temp_last_exception = null;
                     int temp_index = -1;
@@ -1120,8 +1120,8 @@ namespace Chaos.GameLauncher
                         HttpWebResponse response = null;
                         try
                         {
-                            string temp_game_downlod_url = getGameDownloadUrl(temp_index);
-                            request = (HttpWebRequest)HttpWebRequest.Create("https://" + temp_game_downlod_url + "/" + temp_update_version_name + "/deploy_info.xml");
+                            string temp_game_download_url = getGameDownloadUrl(temp_index);
+                            request = (HttpWebRequest)HttpWebRequest.Create("https://" + temp_game_download_url + "/" + temp_update_version_name + "/deploy_info.xml");
                             if (!string.IsNullOrWhiteSpace(DownloadService.getSingleton().k_proxy_address))
                             {
                                 request.Proxy = new WebProxy(DownloadService.getSingleton().k_proxy_address);
@@ -1180,7 +1180,7 @@ namespace Chaos.GameLauncher
                 Dictionary<string, XmlNode> newest_version_deploy_info_file_map = m_update_deploy_info_file_map[newest_version_name];
 
                 m_update_state_event?.Invoke(true, "deleting_useless_files");
-                m_download_precentage_event?.Invoke(true, "");
+                m_download_percentage_event?.Invoke(true, "");
                 deleteNotExistsFilesInFolder(newest_version_deploy_info_file_map, ".\\content\\_package\\client");
                 deleteNotExistsFilesInFolder(newest_version_deploy_info_file_map, ".\\game\\x64\\Ship\\client");
 
@@ -1792,7 +1792,7 @@ namespace Chaos.GameLauncher
             try
             {
                 m_download_speed_changed_event.Invoke(false, "");
-                m_download_precentage_event.Invoke(true, "");
+                m_download_percentage_event.Invoke(true, "");
                 m_update_state_event?.Invoke(true, "applying_update");
                 lock (m_update_temp_file_list)
                 {
@@ -1817,7 +1817,7 @@ namespace Chaos.GameLauncher
             m_pause_button_visible_changed_event?.Invoke(false);
             m_download_speed_changed_event?.Invoke(false, "");
             m_update_state_event?.Invoke(false, "");
-            m_download_precentage_event?.Invoke(false, "");
+            m_download_percentage_event?.Invoke(false, "");
             m_update_progress_changed_event?.Invoke(false, 1);
             m_button_enabled_changed_event?.Invoke(true);
             Console.WriteLine("update finished");
@@ -1850,7 +1850,7 @@ namespace Chaos.GameLauncher
             m_pause_button_visible_changed_event?.Invoke(false);
             m_download_speed_changed_event?.Invoke(false, "");
             m_update_state_event?.Invoke(false, "");
-            m_download_precentage_event?.Invoke(false, "");
+            m_download_percentage_event?.Invoke(false, "");
             m_update_progress_changed_event?.Invoke(false, 1);
             m_button_enabled_changed_event?.Invoke(true);
             m_start_game_button_and_check_for_update_button_state_event?.Invoke(false, true);

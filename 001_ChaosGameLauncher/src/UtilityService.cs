@@ -27,7 +27,7 @@ namespace Chaos.GameLauncher
         {
             System = 0x00000001,
             Display = 0x00000002,
-            Continus = 0x80000000,
+            Continuous = 0x80000000,
         }
         [DllImport("kernel32.dll")]
         static extern uint SetThreadExecutionState(ExecutionFlag flags);
@@ -642,7 +642,7 @@ namespace Chaos.GameLauncher
         /// Deletes the per-user icon database and then asks ie4uinit to rebuild it. It can also
         /// restart Explorer so it reloads the icons.
         /// </summary>
-        public static void clearIconCache(bool restrat_explorer)
+        public static void clearIconCache(bool restart_explorer)
         {
             try
             {
@@ -664,7 +664,7 @@ namespace Chaos.GameLauncher
                 proc2.Start();
                 proc2.WaitForExit();
 
-                if (restrat_explorer)
+                if (restart_explorer)
                 {
                     Process[] processes = Process.GetProcesses();
 
@@ -730,7 +730,7 @@ namespace Chaos.GameLauncher
         /// Rewrites the file next to the working directory from the embedded resource when the file
         /// is missing or its hash differs.
         /// </summary>
-        public static void generateEmbebbedResource(string file_name, string md5)
+        public static void generateEmbeddedResource(string file_name, string md5)
         {
             if (!File.Exists(".\\" + file_name) ||
                 !forceGetMD5HashFromFile(".\\" + file_name).Equals(md5, StringComparison.CurrentCultureIgnoreCase))

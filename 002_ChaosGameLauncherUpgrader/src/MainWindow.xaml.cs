@@ -528,13 +528,13 @@ namespace Chaos.GameLauncherUpgrader
             thread.Start();
         }
 
-        void setCurrentProgressBarValue(long current_value, long max_vlaue)
+        void setCurrentProgressBarValue(long current_value, long max_value)
         {
             this.Dispatcher.BeginInvoke(new Action(delegate ()
             {
-                if(max_vlaue != 0)
+                if(max_value != 0)
                 {
-                    int percentage = (int)((float)(current_value * 100 / max_vlaue));
+                    int percentage = (int)((float)(current_value * 100 / max_value));
                     m_progress_bar.Value = percentage;
                 }
                 
