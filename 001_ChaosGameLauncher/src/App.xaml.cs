@@ -105,15 +105,15 @@ namespace Chaos.GameLauncher
                 }
                 catch (Exception exception)
                 {
-                    string info1 = "";
-                    string info2 = "";
+                    string error_message = "";
+                    string stack_trace = "";
                     if (exception.Message != null)
                     {
-                        info1 = exception.Message;
+                        error_message = exception.Message;
                     }
                     if (exception.StackTrace != null)
                     {
-                        info2 = exception.StackTrace;
+                        stack_trace = exception.StackTrace;
                     }
 
                     // OpenOrCreate followed by SetLength(0) empties the file, so it only ever
@@ -122,8 +122,8 @@ namespace Chaos.GameLauncher
                     {
                         StreamWriter sw = new StreamWriter(fs, System.Text.Encoding.UTF8);
                         fs.SetLength(0);
-                        sw.WriteLine(info1 + "\r\n\r\n");
-                        sw.WriteLine(info2 + "\r\n\r\n");
+                        sw.WriteLine(error_message + "\r\n\r\n");
+                        sw.WriteLine(stack_trace + "\r\n\r\n");
                         sw.Flush();
                         fs.Close();
                     }
@@ -138,15 +138,15 @@ namespace Chaos.GameLauncher
                 // just exits.
                 if (e.Args[0] == "yimingjingren")
                 {
-                    foreach (Process targerProcess in myprocess)
+                    foreach (Process target_process in myprocess)
                     {
-                        if (targerProcess.Id != Process.GetCurrentProcess().Id)
+                        if (target_process.Id != Process.GetCurrentProcess().Id)
                         {
-                            SetForegroundWindow(targerProcess.MainWindowHandle);
+                            SetForegroundWindow(target_process.MainWindowHandle);
                             // A minimised window is restored after being brought to the front.
-                            if (IsIconic(targerProcess.MainWindowHandle))
+                            if (IsIconic(target_process.MainWindowHandle))
                             {
-                                OpenIcon(targerProcess.MainWindowHandle);
+                                OpenIcon(target_process.MainWindowHandle);
                             }
                         }
                     }
@@ -182,23 +182,23 @@ namespace Chaos.GameLauncher
         private void onCrashed(object sender, UnhandledExceptionEventArgs e)
         {
             Exception exception = e.ExceptionObject as Exception;
-            string info1 = "";
-            string info2 = "";
+            string error_message = "";
+            string stack_trace = "";
             if (exception.Message != null)
             {
-                info1 = exception.Message;
+                error_message = exception.Message;
             }
             if (exception.StackTrace != null)
             {
-                info2 = exception.StackTrace;
+                stack_trace = exception.StackTrace;
             }
 
             using (FileStream fs = new FileStream("game_launcher_crash_info.other", FileMode.OpenOrCreate, FileAccess.Write))
             {
                 StreamWriter sw = new StreamWriter(fs, System.Text.Encoding.UTF8);
                 fs.SetLength(0);
-                sw.WriteLine(info1 + "\r\n\r\n");
-                sw.WriteLine(info2 + "\r\n\r\n");
+                sw.WriteLine(error_message + "\r\n\r\n");
+                sw.WriteLine(stack_trace + "\r\n\r\n");
                 sw.Flush();
                 fs.Close();
             }

@@ -42,10 +42,10 @@ namespace Chaos.GameLauncher
         protected static readonly DependencyProperty _m_website =
             DependencyProperty.Register("m_website", typeof(string), typeof(ImageGalleryItem), null);
         // Using a DependencyProperty as the backing store for m_text.  This enables animation, styling, binding, etc...
-        protected static readonly DependencyProperty _text =
+        protected static readonly DependencyProperty _m_text =
             DependencyProperty.Register("m_text", typeof(string), typeof(ImageGalleryItem), null);
         // Using a DependencyProperty as the backing store for m_desc.  This enables animation, styling, binding, etc...
-        protected static readonly DependencyProperty _desc =
+        protected static readonly DependencyProperty _m_desc =
             DependencyProperty.Register("m_desc", typeof(string), typeof(ImageGalleryItem), null);
 
         public string m_image_url
@@ -88,11 +88,11 @@ namespace Chaos.GameLauncher
         {
             get
             {
-                return (string)GetValue(_text);
+                return (string)GetValue(_m_text);
             }
             set
             {
-                SetValue(_text, value);
+                SetValue(_m_text, value);
             }
         }
 
@@ -100,11 +100,11 @@ namespace Chaos.GameLauncher
         {
             get
             {
-                return (string)GetValue(_desc);
+                return (string)GetValue(_m_desc);
             }
             set
             {
-                SetValue(_desc, value);
+                SetValue(_m_desc, value);
             }
         }
 

@@ -1011,23 +1011,23 @@ namespace Chaos.GameLauncher
 			}
 
 			{
-				String client_exe_name2 = @"\game\x64\Ship\client\proven_ground_client.exe";
-				if (File.Exists(@"." + client_exe_name2))
+				String client_exe_name = @"\game\x64\Ship\client\proven_ground_client.exe";
+				if (File.Exists(@"." + client_exe_name))
 				{
-					String ProneHookDLL = null;
+					String engine_pipe_name = null;
 					if (isDotNetVersion45Plus())
 					{
-						TaskCompletionSource<String> Engine_Pipe_Setup_Task = new TaskCompletionSource<String>();
+						TaskCompletionSource<String> engine_pipe_setup_task = new TaskCompletionSource<String>();
 						// GameGuard is started only when GameGuard.exe exists in the current
 						// directory. Without it the game starts with no pipe-name prefix.
-						var GameGuard_Process = File.Exists("GameGuard.exe") ? new Process() : null;
+						var gameguard_process = File.Exists("GameGuard.exe") ? new Process() : null;
 
-						if (GameGuard_Process != null)
+						if (gameguard_process != null)
 						{
-							GameGuard_Process.StartInfo.FileName = "GameGuard.exe";
-							GameGuard_Process.StartInfo.UseShellExecute = false;
-							GameGuard_Process.StartInfo.RedirectStandardOutput = true;
-							GameGuard_Process.OutputDataReceived += (_, out_line) =>
+							gameguard_process.StartInfo.FileName = "GameGuard.exe";
+							gameguard_process.StartInfo.UseShellExecute = false;
+							gameguard_process.StartInfo.RedirectStandardOutput = true;
+							gameguard_process.OutputDataReceived += (_, out_line) =>
 							{
 								if (out_line.Data == null)
 								{
@@ -1040,23 +1040,23 @@ namespace Chaos.GameLauncher
 									// running flag yields the name stored by an earlier launch,
 									// which is empty in a fresh session. That empty name is then
 									// dropped by the IsNullOrWhiteSpace check below.
-									Engine_Pipe_Setup_Task.SetResult(m_engine_pipe_name);
+									engine_pipe_setup_task.SetResult(m_engine_pipe_name);
 									return;
 								}
 								const String window_name_flag = "602s6587d51l2a:";
 								if (out_line.Data.StartsWith(window_name_flag))
 								{
 									String current_engine_pipe_name = out_line.Data.Substring(window_name_flag.Length);
-									Engine_Pipe_Setup_Task.SetResult(current_engine_pipe_name);
+									engine_pipe_setup_task.SetResult(current_engine_pipe_name);
 									m_engine_pipe_name = current_engine_pipe_name;
 									return;
 								}
 								// The token line only stores m_gameguard_token. It never completes
 								// the task, so on its own it cannot release the wait.
-								const String GameGuard_token_flag = "777ee92f151a";
-								if (out_line.Data.StartsWith(GameGuard_token_flag))
+								const String gameguard_token_flag = "777ee92f151a";
+								if (out_line.Data.StartsWith(gameguard_token_flag))
 								{
-									String token = out_line.Data.Substring(GameGuard_token_flag.Length);
+									String token = out_line.Data.Substring(gameguard_token_flag.Length);
 									m_gameguard_token = token;
 									return;
 								}
@@ -1064,23 +1064,23 @@ namespace Chaos.GameLauncher
 						}
 						try
 						{
-							if (GameGuard_Process != null)
+							if (gameguard_process != null)
 							{
-								GameGuard_Process.Start();
-								GameGuard_Process.BeginOutputReadLine();
+								gameguard_process.Start();
+								gameguard_process.BeginOutputReadLine();
 								// This wait runs on the UI thread and blocks the window for up to
 								// 3 seconds. If it times out or GameGuard fails to start,
-								// ProneHookDLL stays null and the game starts with the plain
+								// engine_pipe_name stays null and the game starts with the plain
 								// arguments.
-								if (Engine_Pipe_Setup_Task.Task.Wait(3000))
+								if (engine_pipe_setup_task.Task.Wait(3000))
 								{
-									ProneHookDLL = Engine_Pipe_Setup_Task.Task.Result;
+									engine_pipe_name = engine_pipe_setup_task.Task.Result;
 								}
 							}
 						}
 						catch (Exception)
 						{
-							ProneHookDLL = null;
+							engine_pipe_name = null;
 						}
 					}
 
@@ -1096,13 +1096,13 @@ namespace Chaos.GameLauncher
 					LogService.getSingleton().sendCheckPoint_cb_obt_LauncherLog("start_game");
 					Process game_process = new Process();
 					// The relative path checked above is made absolute from the current directory.
-					game_process.StartInfo.FileName = System.Environment.CurrentDirectory + client_exe_name2;
-					if (!String.IsNullOrWhiteSpace(ProneHookDLL))
+					game_process.StartInfo.FileName = System.Environment.CurrentDirectory + client_exe_name;
+					if (!String.IsNullOrWhiteSpace(engine_pipe_name))
 					{
 						// The pipe name is glued straight after "---x". The configured arguments
 						// follow after one space, e.g. name "p1" and args "-area en" give "---xp1
 						// -area en".
-						game_process.StartInfo.Arguments = String.Format(@"---x{0} {1}", ProneHookDLL, start_arg_result);
+						game_process.StartInfo.Arguments = String.Format(@"---x{0} {1}", engine_pipe_name, start_arg_result);
 					}
 					else
 					{

@@ -6,8 +6,8 @@ namespace Chaos.GameLauncher
     {
         public static void playSound(string sound_name)
         {
-            System.Media.SoundPlayer help_player = new System.Media.SoundPlayer(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Chaos.GameLauncher.resource.sounds." + sound_name + ".wav"));
-            help_player.Play();
+            System.Media.SoundPlayer sound_player = new System.Media.SoundPlayer(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Chaos.GameLauncher.resource.sounds." + sound_name + ".wav"));
+            sound_player.Play();
         }
     }
 }

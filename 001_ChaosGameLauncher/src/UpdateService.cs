@@ -1082,12 +1082,12 @@ namespace Chaos.GameLauncher
 
                 m_update_state_event?.Invoke(true, "getting_version_info");
                 m_download_percentage_event?.Invoke(true, "");
-                int temp_index_1 = 0;
+                int temp_version_index = 0;
                 int temp_version_num = update_version_names.Count;
                 m_update_deploy_info_file_map.Clear();
                 foreach (string temp_update_version_name in update_version_names)
                 {
-                    m_download_percentage_event?.Invoke(true, (temp_index_1).ToString() + "/" + temp_version_num.ToString());
+                    m_download_percentage_event?.Invoke(true, (temp_version_index).ToString() + "/" + temp_version_num.ToString());
                     XmlDocument temp_update_version_deploy_info = null;
                     Exception temp_last_exception = null;
                     int temp_index = -1;
@@ -1175,7 +1175,7 @@ namespace Chaos.GameLauncher
                         }
                     }
 
-                    temp_index_1++;
+                    temp_version_index++;
                 }
                 Dictionary<string, XmlNode> newest_version_deploy_info_file_map = m_update_deploy_info_file_map[newest_version_name];
 
@@ -1296,9 +1296,9 @@ namespace Chaos.GameLauncher
                                                 PatchInfo temp_patch_info;
                                                 if (m_patch_list.TryGetValue(update_patch_path, out temp_patch_info))
                                                 {
-                                                    DownloadFileInfo temp_file_info_1 = new DownloadFileInfo();
-                                                    temp_file_info_1.m_size = temp_patch_info.m_size;
-                                                    m_downloading_file_info_map[temp_patch_info.m_path] = temp_file_info_1;
+                                                    DownloadFileInfo temp_patch_file_info = new DownloadFileInfo();
+                                                    temp_patch_file_info.m_size = temp_patch_info.m_size;
+                                                    m_downloading_file_info_map[temp_patch_info.m_path] = temp_patch_file_info;
                                                 }
                                                 temp_file_info.m_patch_paths.Add(update_patch_path);
                                             }
@@ -1409,10 +1409,10 @@ namespace Chaos.GameLauncher
                                 }
                             }
                         }
-                        string local_file_dict_path = Path.GetDirectoryName(local_file_path);
-                        if (!Directory.Exists(local_file_dict_path))
+                        string local_file_dir_path = Path.GetDirectoryName(local_file_path);
+                        if (!Directory.Exists(local_file_dir_path))
                         {
-                            Directory.CreateDirectory(local_file_dict_path);
+                            Directory.CreateDirectory(local_file_dir_path);
                         }
 
                         Thread temp_thread = new Thread(() =>
@@ -2468,28 +2468,28 @@ namespace Chaos.GameLauncher
                                                     String temp_check_size = temp_str.Split(new char[] { ':' })[3].Trim().Replace("out ", "");
                                                     if (temp_check_size.EndsWith(" MB", StringComparison.CurrentCultureIgnoreCase))
                                                     {
-                                                        long _delta_check_size = (long)float.Parse(temp_check_size.Replace(" MB", "")) * 1024 * 1024;
-                                                        Interlocked.Add(ref m_check_size, _delta_check_size);
+                                                        long delta_check_size = (long)float.Parse(temp_check_size.Replace(" MB", "")) * 1024 * 1024;
+                                                        Interlocked.Add(ref m_check_size, delta_check_size);
                                                     }
                                                     else if (temp_check_size.EndsWith(" MiB", StringComparison.CurrentCultureIgnoreCase))
                                                     {
-                                                        long _delta_check_size = (long)float.Parse(temp_check_size.Replace(" MiB", "")) * 1024 * 1024;
-                                                        Interlocked.Add(ref m_check_size, _delta_check_size);
+                                                        long delta_check_size = (long)float.Parse(temp_check_size.Replace(" MiB", "")) * 1024 * 1024;
+                                                        Interlocked.Add(ref m_check_size, delta_check_size);
                                                     }
                                                     else if (temp_check_size.EndsWith(" KB", StringComparison.CurrentCultureIgnoreCase))
                                                     {
-                                                        long _delta_check_size = (long)float.Parse(temp_check_size.Replace(" KB", "")) * 1024;
-                                                        Interlocked.Add(ref m_check_size, _delta_check_size);
+                                                        long delta_check_size = (long)float.Parse(temp_check_size.Replace(" KB", "")) * 1024;
+                                                        Interlocked.Add(ref m_check_size, delta_check_size);
                                                     }
                                                     else if (temp_check_size.EndsWith(" KiB", StringComparison.CurrentCultureIgnoreCase))
                                                     {
-                                                        long _delta_check_size = (long)float.Parse(temp_check_size.Replace(" KiB", "")) * 1024;
-                                                        Interlocked.Add(ref m_check_size, _delta_check_size);
+                                                        long delta_check_size = (long)float.Parse(temp_check_size.Replace(" KiB", "")) * 1024;
+                                                        Interlocked.Add(ref m_check_size, delta_check_size);
                                                     }
                                                     else if (temp_check_size.EndsWith(" B", StringComparison.CurrentCultureIgnoreCase))
                                                     {
-                                                        long _delta_check_size = (long)float.Parse(temp_check_size.Replace(" B", ""));
-                                                        Interlocked.Add(ref m_check_size, _delta_check_size);
+                                                        long delta_check_size = (long)float.Parse(temp_check_size.Replace(" B", ""));
+                                                        Interlocked.Add(ref m_check_size, delta_check_size);
                                                     }
                                                 }
 
@@ -2511,28 +2511,28 @@ namespace Chaos.GameLauncher
                                                     String temp_check_size = temp_str.Split(new char[] { ':' })[3].Trim().Replace("out ", "");
                                                     if (temp_check_size.EndsWith(" MB", StringComparison.CurrentCultureIgnoreCase))
                                                     {
-                                                        long _delta_check_size = (long)float.Parse(temp_check_size.Replace(" MB", "")) * 1024 * 1024;
-                                                        Interlocked.Add(ref m_check_size, _delta_check_size);
+                                                        long delta_check_size = (long)float.Parse(temp_check_size.Replace(" MB", "")) * 1024 * 1024;
+                                                        Interlocked.Add(ref m_check_size, delta_check_size);
                                                     }
                                                     else if (temp_check_size.EndsWith(" MiB", StringComparison.CurrentCultureIgnoreCase))
                                                     {
-                                                        long _delta_check_size = (long)float.Parse(temp_check_size.Replace(" MiB", "")) * 1024 * 1024;
-                                                        Interlocked.Add(ref m_check_size, _delta_check_size);
+                                                        long delta_check_size = (long)float.Parse(temp_check_size.Replace(" MiB", "")) * 1024 * 1024;
+                                                        Interlocked.Add(ref m_check_size, delta_check_size);
                                                     }
                                                     else if (temp_check_size.EndsWith(" KB", StringComparison.CurrentCultureIgnoreCase))
                                                     {
-                                                        long _delta_check_size = (long)float.Parse(temp_check_size.Replace(" KB", "")) * 1024;
-                                                        Interlocked.Add(ref m_check_size, _delta_check_size);
+                                                        long delta_check_size = (long)float.Parse(temp_check_size.Replace(" KB", "")) * 1024;
+                                                        Interlocked.Add(ref m_check_size, delta_check_size);
                                                     }
                                                     else if (temp_check_size.EndsWith(" KiB", StringComparison.CurrentCultureIgnoreCase))
                                                     {
-                                                        long _delta_check_size = (long)float.Parse(temp_check_size.Replace(" KiB", "")) * 1024;
-                                                        Interlocked.Add(ref m_check_size, _delta_check_size);
+                                                        long delta_check_size = (long)float.Parse(temp_check_size.Replace(" KiB", "")) * 1024;
+                                                        Interlocked.Add(ref m_check_size, delta_check_size);
                                                     }
                                                     else if (temp_check_size.EndsWith(" B", StringComparison.CurrentCultureIgnoreCase))
                                                     {
-                                                        long _delta_check_size = (long)float.Parse(temp_check_size.Replace(" B", ""));
-                                                        Interlocked.Add(ref m_check_size, _delta_check_size);
+                                                        long delta_check_size = (long)float.Parse(temp_check_size.Replace(" B", ""));
+                                                        Interlocked.Add(ref m_check_size, delta_check_size);
                                                     }
                                                 }
 
@@ -2582,7 +2582,7 @@ namespace Chaos.GameLauncher
                                 }
                             }
                         }
-                        int retry_count_1 = 0;
+                        int move_retry_count = 0;
                         while (true)
                         {
                             try
@@ -2592,8 +2592,8 @@ namespace Chaos.GameLauncher
                             }
                             catch
                             {
-                                retry_count_1++;
-                                if (retry_count_1 > 10)
+                                move_retry_count++;
+                                if (move_retry_count > 10)
                                 {
                                     m_error_file_path = old_file_path + ".temp2";
                                     return 4;
@@ -2608,7 +2608,7 @@ namespace Chaos.GameLauncher
                     LogService.getSingleton().outputLog(patch_path + " patch end");
                     is_first_patch = false;
                 }
-                int retry_count_2 = 0;
+                int delete_retry_count = 0;
                 while (true)
                 {
                     try
@@ -2618,8 +2618,8 @@ namespace Chaos.GameLauncher
                     }
                     catch
                     {
-                        retry_count_2++;
-                        if (retry_count_2 <= 10)
+                        delete_retry_count++;
+                        if (delete_retry_count <= 10)
                         {
                             Thread.Sleep(100);
                             continue;
@@ -2683,7 +2683,7 @@ namespace Chaos.GameLauncher
                                         LogService.getSingleton().outputLog(server_file_path + " update_check_1.1.2");
                                         if (File.Exists(temp_file_path))
                                         {
-                                            int retry_count_1 = 0;
+                                            int retry_count = 0;
                                             while (true)
                                             {
                                                 try
@@ -2697,8 +2697,8 @@ namespace Chaos.GameLauncher
                                                 }
                                                 catch
                                                 {
-                                                    retry_count_1++;
-                                                    if (retry_count_1 > 10)
+                                                    retry_count++;
+                                                    if (retry_count > 10)
                                                     {
                                                         m_error_file_path = temp_file_path;
                                                         return 4;
@@ -2768,7 +2768,7 @@ namespace Chaos.GameLauncher
                             else
                             {
                                 LogService.getSingleton().outputLog(server_file_path + " update_check_1.5");
-                                int retry_count_1 = 0;
+                                int retry_count = 0;
                                 while (true)
                                 {
                                     try
@@ -2782,8 +2782,8 @@ namespace Chaos.GameLauncher
                                     }
                                     catch
                                     {
-                                        retry_count_1++;
-                                        if (retry_count_1 > 10)
+                                        retry_count++;
+                                        if (retry_count > 10)
                                         {
                                             m_error_file_path = temp_file_path;
                                             return 4;
@@ -2840,7 +2840,7 @@ namespace Chaos.GameLauncher
                     {
                         if (File.Exists(temp_file_path))
                         {
-                            int retry_count_1 = 0;
+                            int retry_count = 0;
                             while (true)
                             {
                                 try
@@ -2854,8 +2854,8 @@ namespace Chaos.GameLauncher
                                 }
                                 catch
                                 {
-                                    retry_count_1++;
-                                    if (retry_count_1 > 10)
+                                    retry_count++;
+                                    if (retry_count > 10)
                                     {
                                         m_error_file_path = temp_file_path;
                                         return 4;
@@ -2899,7 +2899,7 @@ namespace Chaos.GameLauncher
                             LogService.getSingleton().outputLog(server_file_path + " update_check_2.3r");
                             return 0;
                         }
-                        int retry_count_1 = 0;
+                        int retry_count = 0;
                         while (true)
                         {
                             try
@@ -2913,8 +2913,8 @@ namespace Chaos.GameLauncher
                             }
                             catch
                             {
-                                retry_count_1++;
-                                if (retry_count_1 > 10)
+                                retry_count++;
+                                if (retry_count > 10)
                                 {
                                     m_error_file_path = temp_file_path;
                                     return 4;
@@ -3078,13 +3078,13 @@ namespace Chaos.GameLauncher
                         long read_size = 0;
                         while (true)
                         {
-                            long temp_temp_download_speed = Interlocked.Read(ref m_downloaded_size);
+                            long temp_tick_downloaded_size = Interlocked.Read(ref m_downloaded_size);
                             if (Interlocked.Read(ref m_is_update_paused) == 1)
                             {
                                 Thread.Sleep(100);
                                 continue;
                             }
-                            else if (temp_temp_download_speed / 5 > (long)getSingleton().m_download_speed_limited)
+                            else if (temp_tick_downloaded_size / 5 > (long)getSingleton().m_download_speed_limited)
                             {
                                 Thread.Sleep(100);
                                 continue;
@@ -3240,13 +3240,13 @@ namespace Chaos.GameLauncher
                 temp_last_position += temp_part_size;
                 temp_file_parts.Add(temp_file_part);
             }
-            DownloadFilePartInfo temp_file_part_1 = new DownloadFilePartInfo();
-            temp_file_part_1.m_server_path = server_file_path;
-            temp_file_part_1.m_target_file_local_path = local_file_path;
-            temp_file_part_1.m_part_index = temp_part_num - 1;
-            temp_file_part_1.m_size = server_file_size - temp_last_position;
-            temp_file_part_1.m_begin_position = temp_last_position;
-            temp_file_parts.Add(temp_file_part_1);
+            DownloadFilePartInfo temp_last_file_part = new DownloadFilePartInfo();
+            temp_last_file_part.m_server_path = server_file_path;
+            temp_last_file_part.m_target_file_local_path = local_file_path;
+            temp_last_file_part.m_part_index = temp_part_num - 1;
+            temp_last_file_part.m_size = server_file_size - temp_last_position;
+            temp_last_file_part.m_begin_position = temp_last_position;
+            temp_file_parts.Add(temp_last_file_part);
             List<Task<long>> task_list = new List<Task<long>>();
             foreach (DownloadFilePartInfo temp_file_part in temp_file_parts)
             {

@@ -125,13 +125,13 @@ namespace Chaos.GameLauncher
                 request.Timeout = time_out;
                 request.ReadWriteTimeout = time_out;
                 request.Method = "POST";
-                byte[] near_msg = Encoding.GetEncoding("UTF-8").GetBytes(content);
+                byte[] content_bytes = Encoding.GetEncoding("UTF-8").GetBytes(content);
                 // ContentLength must be the UTF-8 byte count, not the character count, or
                 // non-ASCII content is cut off or rejected.
-                request.ContentLength = near_msg.Length;
+                request.ContentLength = content_bytes.Length;
                 request.ContentType = "application/x-www-form-urlencoded";
                 Stream newStream = request.GetRequestStream();
-                newStream.Write(near_msg, 0, near_msg.Length);
+                newStream.Write(content_bytes, 0, content_bytes.Length);
                 newStream.Flush();
                 newStream.Close();
                 request.Abort();

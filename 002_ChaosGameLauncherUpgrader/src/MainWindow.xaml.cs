@@ -121,7 +121,7 @@ namespace Chaos.GameLauncherUpgrader
         void updateGameLauncher() {
             Thread thread = new Thread(delegate ()
             {
-                Version versionXmlVersion = null;
+                Version latestStarterFileVersion = null;
                 string latestStarterVersion = null, latestStarterExeMd5Hash = null;
                 long starterDownloadSize = 0;
                 int autoRespawnCount = 0;
@@ -154,10 +154,10 @@ namespace Chaos.GameLauncherUpgrader
                             string[] sa = sr.ReadLine().Split(' ');
                             string fileName = sa[0];
                             Version fileVersion = Version.Parse(fileName.Replace("gs-", "").Replace(".exe", ""));
-                            if (latestStarterVersion == null || fileVersion > versionXmlVersion)
+                            if (latestStarterVersion == null || fileVersion > latestStarterFileVersion)
                             {
                                 latestStarterVersion = fileName;
-                                versionXmlVersion = fileVersion;
+                                latestStarterFileVersion = fileVersion;
                                 latestStarterExeMd5Hash = sa[1];
                                 starterDownloadSize = Int64.Parse(sa[2]);
                             }
@@ -300,7 +300,7 @@ namespace Chaos.GameLauncherUpgrader
 
                 setCurrentProgressBarValue(20, 100);
 
-                Version launcherXmlVersion = null;
+                Version latestLauncherFileVersion = null;
                 string latestGameLauncherVersion = null, latestLauncherExeMd5Hash = null;
                 long launcherDownloadSize = 0;
                 autoRespawnCount = 0;
@@ -308,25 +308,25 @@ namespace Chaos.GameLauncherUpgrader
                 {
                     autoRespawnCount++;
                     GC.Collect();
-                    HttpWebRequest httpWebRequestVersion2 = null;
-                    HttpWebResponse httpWebResponseVersion2 = null;
+                    HttpWebRequest httpWebRequestVersion = null;
+                    HttpWebResponse httpWebResponseVersion = null;
                     try
                     {
-                        httpWebRequestVersion2 = (HttpWebRequest)WebRequest.Create(k_patch_list_http_type + "://" + k_patch_list_start_url + "/game_launcher_version_list" + k_patch_list_end_url);
+                        httpWebRequestVersion = (HttpWebRequest)WebRequest.Create(k_patch_list_http_type + "://" + k_patch_list_start_url + "/game_launcher_version_list" + k_patch_list_end_url);
                         if (!string.IsNullOrWhiteSpace(k_proxy_address))
                         {
-                            httpWebRequestVersion2.Proxy = new WebProxy(k_proxy_address);
-                            httpWebRequestVersion2.Proxy.Credentials = new NetworkCredential(k_proxy_account, k_proxy_password, k_proxy_domain);
+                            httpWebRequestVersion.Proxy = new WebProxy(k_proxy_address);
+                            httpWebRequestVersion.Proxy.Credentials = new NetworkCredential(k_proxy_account, k_proxy_password, k_proxy_domain);
                         }
                         else
                         {
-                            httpWebRequestVersion2.Proxy = null;
+                            httpWebRequestVersion.Proxy = null;
                         }
-                        httpWebRequestVersion2.KeepAlive = false;
-                        httpWebRequestVersion2.Timeout = 5000;
-                        httpWebRequestVersion2.ReadWriteTimeout = 5000;
-                        httpWebResponseVersion2 = (HttpWebResponse)httpWebRequestVersion2.GetResponse();
-                        Stream stream = httpWebResponseVersion2.GetResponseStream();
+                        httpWebRequestVersion.KeepAlive = false;
+                        httpWebRequestVersion.Timeout = 5000;
+                        httpWebRequestVersion.ReadWriteTimeout = 5000;
+                        httpWebResponseVersion = (HttpWebResponse)httpWebRequestVersion.GetResponse();
+                        Stream stream = httpWebResponseVersion.GetResponseStream();
                         StreamReader sr = new StreamReader(stream);
                         while (!sr.EndOfStream)
                         {
@@ -334,10 +334,10 @@ namespace Chaos.GameLauncherUpgrader
                             string fileName = sa[0];
                             Version fileVersion = Version.Parse(fileName.Replace("gl-", "").Replace(".exe", ""));
 
-                            if (latestGameLauncherVersion == null || fileVersion > launcherXmlVersion)
+                            if (latestGameLauncherVersion == null || fileVersion > latestLauncherFileVersion)
                             {
                                 latestGameLauncherVersion = fileName;
-                                launcherXmlVersion = fileVersion;
+                                latestLauncherFileVersion = fileVersion;
                                 latestLauncherExeMd5Hash = sa[1];
                                 launcherDownloadSize = Int64.Parse(sa[2]);
                             }
@@ -345,22 +345,22 @@ namespace Chaos.GameLauncherUpgrader
                         }
                         sr.Close();
                         stream.Close();
-                        httpWebResponseVersion2.Close();
-                        httpWebRequestVersion2.Abort();
+                        httpWebResponseVersion.Close();
+                        httpWebRequestVersion.Abort();
                     }
                     catch
                     {
                         try
                         {
-                            if (httpWebResponseVersion2 != null)
+                            if (httpWebResponseVersion != null)
                             {
-                                httpWebResponseVersion2.Close();
-                                httpWebResponseVersion2 = null;
+                                httpWebResponseVersion.Close();
+                                httpWebResponseVersion = null;
                             }
-                            if (httpWebRequestVersion2 != null)
+                            if (httpWebRequestVersion != null)
                             {
-                                httpWebRequestVersion2.Abort();
-                                httpWebRequestVersion2 = null;
+                                httpWebRequestVersion.Abort();
+                                httpWebRequestVersion = null;
                             }
                         }
                         catch
@@ -598,24 +598,24 @@ namespace Chaos.GameLauncherUpgrader
         {
             string res_url = "string_resource_" + language + ".xaml";
 
-            ResourceDictionary book_res = null;
+            ResourceDictionary target_res = null;
 
             foreach (ResourceDictionary res in Application.Current.Resources.MergedDictionaries)
             {
                 if (res.Source.OriginalString.Equals(res_url))
                 {
-                    book_res = res;
+                    target_res = res;
                     break;
                 }
             }
 
-            if (book_res == null)
+            if (target_res == null)
             {
                 return;
             }
 
-            Application.Current.Resources.MergedDictionaries.Remove(book_res);
-            Application.Current.Resources.MergedDictionaries.Add(book_res);
+            Application.Current.Resources.MergedDictionaries.Remove(target_res);
+            Application.Current.Resources.MergedDictionaries.Add(target_res);
         }
 
     }
