@@ -467,7 +467,7 @@ namespace Chaos.GameLauncher
 				{
 					remaining_time_in_sec = 0;
 				}
-				TimeSpan remaining_time_in_time_span = TimeSpan.FromSeconds((Double)remaining_time_in_sec);
+				TimeSpan remaining_time_in_time_span = TimeSpan.FromSeconds(remaining_time_in_sec);
 				remaining_time_string = remaining_time_in_time_span.ToString();
 				
 			}

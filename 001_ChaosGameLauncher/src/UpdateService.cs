@@ -232,7 +232,7 @@ namespace Chaos.GameLauncher
             }
 
             String temp_game_download_url = k_game_download_url;
-            int try_num = (int)(try_index % (1 + 1 + 1 + 1 + k_backup_game_download_urls.Count));
+            int try_num = try_index % (4 + k_backup_game_download_urls.Count);
             if (try_num == 2)
             {
                 temp_game_download_url = k_backup_game_download_urls[0];
@@ -476,7 +476,7 @@ namespace Chaos.GameLauncher
             {
                 using (FileStream file_stream = new FileStream(file_path, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    int temp_hash_buffer_size = 1024 * 32; ;
+                    int temp_hash_buffer_size = 1024 * 32;
                     byte[] buffer = new byte[temp_hash_buffer_size];
                     byte[] out_buffer = new byte[temp_hash_buffer_size];
                     MD5 md5 = new MD5CryptoServiceProvider();
@@ -788,7 +788,7 @@ namespace Chaos.GameLauncher
                 int temp_current_patch_list_size = 0;
                 foreach (PatchInfo temp_patch_info in temp_hot_patch_list)
                 {
-                    m_download_percentage_event?.Invoke(true, (temp_current_patch_list_size).ToString() + "/" + temp_total_patch_list_size.ToString());
+                    m_download_percentage_event?.Invoke(true, temp_current_patch_list_size.ToString() + "/" + temp_total_patch_list_size.ToString());
                     string temp_local_file_path = hotpatch_folder_path + temp_patch_info.m_path;
                     if (!isPathInsideFolder(temp_local_file_path, hotpatch_folder_path))
                     {
@@ -1087,7 +1087,7 @@ namespace Chaos.GameLauncher
                 m_update_deploy_info_file_map.Clear();
                 foreach (string temp_update_version_name in update_version_names)
                 {
-                    m_download_percentage_event?.Invoke(true, (temp_version_index).ToString() + "/" + temp_version_num.ToString());
+                    m_download_percentage_event?.Invoke(true, temp_version_index.ToString() + "/" + temp_version_num.ToString());
                     XmlDocument temp_update_version_deploy_info = null;
                     Exception temp_last_exception = null;
                     int temp_index = -1;
@@ -1218,9 +1218,7 @@ namespace Chaos.GameLauncher
                     bool temp_file_server_only = false;
                     if (node["server_only"] != null)
                     {
-                        if (bool.TryParse(node["server_only"].InnerText, out temp_file_server_only))
-                        {
-                        }
+                        bool.TryParse(node["server_only"].InnerText, out temp_file_server_only);
                     }
                     if (temp_file_server_only == true)
                     {
@@ -1229,9 +1227,7 @@ namespace Chaos.GameLauncher
                     long temp_file_size = 0;
                     if (node["size"] != null)
                     {
-                        if (long.TryParse(node["size"].InnerText, out temp_file_size))
-                        {
-                        }
+                        long.TryParse(node["size"].InnerText, out temp_file_size);
                     }
                     bool patch_all = true;
                     XmlNode temp_old_version_node = null;
@@ -1277,9 +1273,7 @@ namespace Chaos.GameLauncher
                                     long temp_full_file_size = 0;
                                     if (temp_update_version_node["size"] != null)
                                     {
-                                        if (long.TryParse(temp_update_version_node["size"].InnerText, out temp_full_file_size))
-                                        {
-                                        }
+                                        long.TryParse(temp_update_version_node["size"].InnerText, out temp_full_file_size);
                                     }
                                     DownloadFileInfo temp_file_info = new DownloadFileInfo();
                                     temp_file_info.m_size = temp_full_file_size;
@@ -1348,18 +1342,14 @@ namespace Chaos.GameLauncher
                     bool temp_file_server_only = false;
                     if (node["server_only"] != null)
                     {
-                        if (bool.TryParse(node["server_only"].InnerText, out temp_file_server_only))
-                        {
-                        }
+                        bool.TryParse(node["server_only"].InnerText, out temp_file_server_only);
                     }
 
                     //获取文件大小
                     long file_size = 0;
                     if (node["size"] != null)
                     {
-                        if (Int64.TryParse(node["size"].InnerText, out file_size))
-                        {
-                        }
+                        Int64.TryParse(node["size"].InnerText, out file_size);
                     }
                     //根据路径获取客户端文件相对路径
                     string local_file_path = "." + file_path;
@@ -1671,9 +1661,7 @@ namespace Chaos.GameLauncher
                                         long temp_full_file_size = 0;
                                         if (temp_update_version_node["size"] != null)
                                         {
-                                            if (long.TryParse(temp_update_version_node["size"].InnerText, out temp_full_file_size))
-                                            {
-                                            }
+                                            long.TryParse(temp_update_version_node["size"].InnerText, out temp_full_file_size);
                                         }
                                         //下载完后文件检查
                                         long temp_result = tryUpdateFile(temp_full_file_path
@@ -2463,7 +2451,7 @@ namespace Chaos.GameLauncher
                                             {
                                                 if (e.Data != null)
                                                 {
-                                                    string temp_str = e.Data.ToString();
+                                                    string temp_str = e.Data;
                                                     LogService.getSingleton().outputLog(patch_path + " patch progress:" + temp_str);
                                                     String temp_check_size = temp_str.Split(new char[] { ':' })[3].Trim().Replace("out ", "");
                                                     if (temp_check_size.EndsWith(" MB", StringComparison.CurrentCultureIgnoreCase))
@@ -2506,7 +2494,7 @@ namespace Chaos.GameLauncher
                                             {
                                                 if (e.Data != null)
                                                 {
-                                                    string temp_str = e.Data.ToString();
+                                                    string temp_str = e.Data;
                                                     LogService.getSingleton().outputLog(patch_path + " patch progress:" + temp_str);
                                                     String temp_check_size = temp_str.Split(new char[] { ':' })[3].Trim().Replace("out ", "");
                                                     if (temp_check_size.EndsWith(" MB", StringComparison.CurrentCultureIgnoreCase))
@@ -3084,12 +3072,12 @@ namespace Chaos.GameLauncher
                                 Thread.Sleep(100);
                                 continue;
                             }
-                            else if (temp_tick_downloaded_size / 5 > (long)getSingleton().m_download_speed_limited)
+                            else if (temp_tick_downloaded_size / 5 > getSingleton().m_download_speed_limited)
                             {
                                 Thread.Sleep(100);
                                 continue;
                             }
-                            int temp_read_count = temp_http_stream.Read(buffer, 0, 51200);
+                            int temp_read_count = temp_http_stream.Read(buffer, 0, buffer.Length);
                             read_size += temp_read_count;
                             temp_file_part_downloaded_size += temp_read_count;
                             if (temp_read_count == 0)
@@ -3177,10 +3165,10 @@ namespace Chaos.GameLauncher
             List<string> download_urls = new List<string>();
             if (DownloadService.getSingleton().isXLSDKInitialized())
             {
-                string temp_url = "http://" + download_websites[(int)(0)] + "/" + server_file_path;
+                string temp_url = "http://" + download_websites[0] + "/" + server_file_path;
                 if (use_https)
                 {
-                    temp_url = "https://" + download_websites[(int)(0)] + "/" + server_file_path;
+                    temp_url = "https://" + download_websites[0] + "/" + server_file_path;
                 }
                 if (temp_url.EndsWith(".exe"))
                 {
@@ -3261,8 +3249,7 @@ namespace Chaos.GameLauncher
                     task.Wait();
                 }
             }
-            Task[] task_array = task_list.ToArray();
-            Task.WaitAll(task_array);
+            Task.WaitAll(task_list.ToArray());
             foreach (Task<long> task in task_list)
             {
                 if (task.IsFaulted)
@@ -3297,8 +3284,6 @@ namespace Chaos.GameLauncher
 
             DateTime temp_checkpoint_end_download_file_time = DateTime.Now;
             LogService.getSingleton().m_download_size += server_file_size;
-            var time_delta = temp_checkpoint_end_download_file_time - temp_checkpoint_start_download_file_time;
-            var delta_time_without_pause = GetDeltaTimeWithoutPauseTime(temp_checkpoint_start_download_file_time, temp_checkpoint_end_download_file_time);
             if (temp_checkpoint_start_download_file_time < LogService.getSingleton().m_download_start_time
                 || LogService.getSingleton().m_download_start_time == DateTime.MinValue)
             {
@@ -3335,7 +3320,7 @@ namespace Chaos.GameLauncher
                     {
                         while (true)
                         {
-                            int read_size = temp_file_stream.Read(buffer, 0, 1024);
+                            int read_size = temp_file_stream.Read(buffer, 0, buffer.Length);
                             if (read_size == 0)
                             {
                                 break;

@@ -741,10 +741,10 @@ namespace Chaos.GameLauncher
                     // A single Read may return fewer bytes than requested for some streams. The
                     // code assumes one call fills the buffer.
                     byte[] buffer = new byte[stream.Length];
-                    stream.Read(buffer, 0, (int)buffer.Length);
+                    stream.Read(buffer, 0, buffer.Length);
                     using (FileStream fsDst = System.IO.File.Create(".\\" + file_name))
                     {
-                        fsDst.Write(buffer, 0, (int)buffer.Length); fsDst.Close();
+                        fsDst.Write(buffer, 0, buffer.Length); fsDst.Close();
                     }
 
                     stream.Close();

@@ -232,7 +232,7 @@ namespace Chaos.GameLauncherUpgrader
                                 while (true)
                                 {
                                     setCurrentProgressBarValue(downloaded_bytes * 20 / starterDownloadSize, 100);
-                                    nowReadCount = stream.Read(buffer, 0, 1024);
+                                    nowReadCount = stream.Read(buffer, 0, buffer.Length);
                                     downloaded_bytes += nowReadCount;
                                     if (nowReadCount == 0)
                                     {
@@ -417,7 +417,7 @@ namespace Chaos.GameLauncherUpgrader
                                 while (true)
                                 {
                                     setCurrentProgressBarValue(downloaded_bytes * 80 / launcherDownloadSize + 20, 100);
-                                    nowReadCount = stream.Read(buffer, 0, 1024);
+                                    nowReadCount = stream.Read(buffer, 0, buffer.Length);
                                     downloaded_bytes += nowReadCount;
                                     if (nowReadCount == 0)
                                     {
@@ -534,7 +534,7 @@ namespace Chaos.GameLauncherUpgrader
             {
                 if(max_value != 0)
                 {
-                    int percentage = (int)((float)(current_value * 100 / max_value));
+                    int percentage = (int)(current_value * 100 / max_value);
                     m_progress_bar.Value = percentage;
                 }
                 
@@ -630,7 +630,7 @@ namespace Chaos.GameLauncherUpgrader
                 System.Security.Cryptography.MD5CryptoServiceProvider MD5CSP = new System.Security.Cryptography.MD5CryptoServiceProvider();
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 try
                 {
@@ -646,7 +646,7 @@ namespace Chaos.GameLauncherUpgrader
                 System.Security.Cryptography.MD5CryptoServiceProvider MD5CSP = new System.Security.Cryptography.MD5CryptoServiceProvider();
                 return true;
             }
-            catch(Exception e)
+            catch(Exception)
             {
                 return false;
             }
@@ -671,7 +671,7 @@ namespace Chaos.GameLauncherUpgrader
                 }
                 return sb.ToString();
             }
-            catch(Exception e)
+            catch(Exception)
             {
                 return new Random().NextDouble().ToString();
             }
@@ -690,7 +690,7 @@ namespace Chaos.GameLauncherUpgrader
                 }
                 return sb.ToString();
             }
-            catch(Exception e)
+            catch(Exception)
             {
                 return new Random().NextDouble().ToString();
             }
